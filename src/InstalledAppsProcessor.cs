@@ -239,9 +239,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
                     else if (!string.IsNullOrEmpty(displayIcon))
                     {
                         // A path with no backslash gives -1, so Substring throws and the catch
-                        // below yields "unknown". For C:\App\app.exe,0 this keeps C:\App.
+                        // below yields "unknown". For "C:\App\app.exe",0 this keeps C:\App.
                         int strLastPos = displayIcon.LastIndexOf('\\');
-                        string strTemPath = displayIcon.Substring(0, strLastPos);
+                        string strTemPath = displayIcon.Substring(0, strLastPos).Trim(new char[] { '"' });
                         if (Directory.Exists(strTemPath))
                         {
                             timeInstalled = Directory.GetCreationTime(strTemPath).ToString("yyyy-MM-dd");
@@ -293,15 +293,21 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
 
             try  //只考虑数字 不考虑string
             {
-                // Non-digits are stripped and the rest compared as Int64. For example, 2.1.0 gives
-                // 210 against 2.0.5 giving 205, so 2.1.0 wins, and a tie keeps oldData. No digits
-                // at all, or a value beyond Int64's range, makes the conversion throw, and oldData
+                // The groups of digits are compared one by one as Int64, a missing group counting
+                // as 0. For example, 10.0 wins against 9.1.2, and a tie keeps oldData. No digits
+                // at all, or a group beyond Int64's range, makes the conversion throw, and oldData
                 // is kept.
                 string strRegex = @"[^0-9]+";
-                string tempOldData = Regex.Replace(oldData, strRegex, "");
-                string tempNewData = Regex.Replace(newData, strRegex, "");
+                string[] tempOldData = Regex.Split(oldData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
+                string[] tempNewData = Regex.Split(newData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
 
-                return Convert.ToInt64(tempNewData) <= Convert.ToInt64(tempOldData) ? oldData : newData ?? "unknown";
+                for (int i = 0; i < Math.Max(tempOldData.Length, tempNewData.Length); i++)
+                {
+                    long oldPart = i < tempOldData.Length ? Convert.ToInt64(tempOldData[i]) : 0;
+                    long newPart = i < tempNewData.Length ? Convert.ToInt64(tempNewData[i]) : 0;
+                    if (newPart != oldPart) { return newPart < oldPart ? oldData : newData ?? "unknown"; }
+                }
+                return oldData;
             }
             catch (Exception ex)
             {
