@@ -49,11 +49,11 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
 
                 if (installedApps != null && installedApps.Count > 0)
                 {
-                    var dics = new Dictionary<string, string>();
+                    var eventFields = new Dictionary<string, string>();
                     var appListJsonString = JsonSerializer.Serialize(installedApps);
-                    dics.Add(InstalledAppsConstants.InstalledAppsEventList, appListJsonString);
+                    eventFields.Add(InstalledAppsConstants.InstalledAppsEventList, appListJsonString);
 
-                    var evtInstalledApps = new DeviceMetricsEvent(InstalledAppsConstants.Category, InstalledAppsConstants.Subcategory, InstalledAppsConstants.InstalledAppsEventName, dics);
+                    var evtInstalledApps = new DeviceMetricsEvent(InstalledAppsConstants.Category, InstalledAppsConstants.Subcategory, InstalledAppsConstants.InstalledAppsEventName, eventFields);
                     metricsData.Events.Add(evtInstalledApps);
 
                     metricsData.ReturnCode = 0;
@@ -124,13 +124,13 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
                     List<InstalledAppInfo> sendApps = (from s in addApps select s).Union(updateApps).Union(deleteApps).ToList();
 
                     //缓存文件 与 上次发送数据(sendApps 占空间大小 忽略不计) 进行合并
-                    var unionApps = (from s in cacheInstalledApps select s).Except(sendApps, new SameNameCompare()).ToList(); 
+                    var unchangedApps = (from s in cacheInstalledApps select s).Except(sendApps, new SameNameCompare()).ToList(); 
                     // The new cache keeps unchanged cached entries and adds every change except
                     // removals. In the example it becomes A 1.0, B 2.1, D 1.0. Updated entries
                     // keep action type 2 in the cache, and only names and versions are compared
                     // later.
-                    var CommonApps = (from s in sendApps where s.ActionType != ActionTypeConstants.Uninstalled select s).ToList();
-                    cacheInstalledApps = (from s in unionApps select s).Union(CommonApps).ToList();
+                    var addOrUpdateApps = (from s in sendApps where s.ActionType != ActionTypeConstants.Uninstalled select s).ToList();
+                    cacheInstalledApps = (from s in unchangedApps select s).Union(addOrUpdateApps).ToList();
 
                     return sendApps;
                 }
@@ -241,20 +241,20 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
                         // A path with no backslash gives -1, so Substring throws and the catch
                         // below yields "unknown". For "C:\App\app.exe",0 this keeps C:\App.
                         int strLastPos = displayIcon.LastIndexOf('\\');
-                        string strTemPath = displayIcon.Substring(0, strLastPos).Trim(new char[] { '"' });
-                        if (Directory.Exists(strTemPath))
+                        string strFolderPath = displayIcon.Substring(0, strLastPos).Trim(new char[] { '"' });
+                        if (Directory.Exists(strFolderPath))
                         {
-                            timeInstalled = Directory.GetCreationTime(strTemPath).ToString("yyyy-MM-dd");
+                            timeInstalled = Directory.GetCreationTime(strFolderPath).ToString("yyyy-MM-dd");
                             return timeInstalled; //已获得
                         }
                     }
                     else if (!string.IsNullOrEmpty(uninstallString))
                     {
                         int strLastPos = uninstallString.LastIndexOf('\\');
-                        string strTemPath = uninstallString.Substring(0, strLastPos).Trim(new char[] { '"' });
-                        if (Directory.Exists(strTemPath))
+                        string strFolderPath = uninstallString.Substring(0, strLastPos).Trim(new char[] { '"' });
+                        if (Directory.Exists(strFolderPath))
                         {
-                            timeInstalled = Directory.GetCreationTime(strTemPath).ToString("yyyy-MM-dd");
+                            timeInstalled = Directory.GetCreationTime(strFolderPath).ToString("yyyy-MM-dd");
                             return timeInstalled; //已获得
                         }
                     }
@@ -298,13 +298,13 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
                 // at all, or a group beyond Int64's range, makes the conversion throw, and oldData
                 // is kept.
                 string strRegex = @"[^0-9]+";
-                string[] tempOldData = Regex.Split(oldData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
-                string[] tempNewData = Regex.Split(newData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
+                string[] oldGroups = Regex.Split(oldData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
+                string[] newGroups = Regex.Split(newData, strRegex).Where(s => s.Length > 0).DefaultIfEmpty("").ToArray();
 
-                for (int i = 0; i < Math.Max(tempOldData.Length, tempNewData.Length); i++)
+                for (int i = 0; i < Math.Max(oldGroups.Length, newGroups.Length); i++)
                 {
-                    long oldPart = i < tempOldData.Length ? Convert.ToInt64(tempOldData[i]) : 0;
-                    long newPart = i < tempNewData.Length ? Convert.ToInt64(tempNewData[i]) : 0;
+                    long oldPart = i < oldGroups.Length ? Convert.ToInt64(oldGroups[i]) : 0;
+                    long newPart = i < newGroups.Length ? Convert.ToInt64(newGroups[i]) : 0;
                     if (newPart != oldPart) { return newPart < oldPart ? oldData : newData ?? "unknown"; }
                 }
                 return oldData;
