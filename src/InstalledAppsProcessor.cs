@@ -114,23 +114,23 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.InstalledAppsModule
                 {
                     // Example: cache A 1.0, B 2.0, C 3.0 and registry A 1.0, B 2.1, D 1.0 give
                     // added D, updated B 2.1 and removed C.
-                    var addApps = (from s in installedApps select s).Except(cacheInstalledApps, new SameNameCompare()).ToList();
-                    var updateApps = (from s in installedApps select s).Intersect(cacheInstalledApps, new DiffVersionCompare()).Select(s => new InstalledAppInfo { AppName = s.AppName, ActionType = ActionTypeConstants.Updated, TimeInstalled = s.TimeInstalled, TimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), AppVersion = s.AppVersion }).ToList();
-                    var deleteApps = (from s in cacheInstalledApps select s).Except(installedApps, new SameNameCompare()).ToList().Select(s => new InstalledAppInfo { AppName = s.AppName, ActionType = ActionTypeConstants.Uninstalled, TimeInstalled = s.TimeInstalled, TimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), AppVersion = s.AppVersion }).ToList();
+                    var addApps = installedApps.Except(cacheInstalledApps, new SameNameCompare()).ToList();
+                    var updateApps = installedApps.Intersect(cacheInstalledApps, new DiffVersionCompare()).Select(s => new InstalledAppInfo { AppName = s.AppName, ActionType = ActionTypeConstants.Updated, TimeInstalled = s.TimeInstalled, TimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), AppVersion = s.AppVersion }).ToList();
+                    var deleteApps = cacheInstalledApps.Except(installedApps, new SameNameCompare()).Select(s => new InstalledAppInfo { AppName = s.AppName, ActionType = ActionTypeConstants.Uninstalled, TimeInstalled = s.TimeInstalled, TimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), AppVersion = s.AppVersion }).ToList();
 
                     // Names in the three lists are disjoint: added ones are absent from the cache,
                     // updated ones are in both, and removed ones are absent from the registry.
                     // Union's reference comparison therefore drops nothing.
-                    List<InstalledAppInfo> sendApps = (from s in addApps select s).Union(updateApps).Union(deleteApps).ToList();
+                    List<InstalledAppInfo> sendApps = addApps.Union(updateApps).Union(deleteApps).ToList();
 
                     //缓存文件 与 上次发送数据(sendApps 占空间大小 忽略不计) 进行合并
-                    var unchangedApps = (from s in cacheInstalledApps select s).Except(sendApps, new SameNameCompare()).ToList(); 
+                    var unchangedApps = cacheInstalledApps.Except(sendApps, new SameNameCompare()).ToList(); 
                     // The new cache keeps unchanged cached entries and adds every change except
                     // removals. In the example it becomes A 1.0, B 2.1, D 1.0. Updated entries
                     // keep action type 2 in the cache, and only names and versions are compared
                     // later.
                     var addOrUpdateApps = (from s in sendApps where s.ActionType != ActionTypeConstants.Uninstalled select s).ToList();
-                    cacheInstalledApps = (from s in unchangedApps select s).Union(addOrUpdateApps).ToList();
+                    cacheInstalledApps = unchangedApps.Union(addOrUpdateApps).ToList();
 
                     return sendApps;
                 }
